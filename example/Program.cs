@@ -55,9 +55,7 @@ public static class Host
     // A 64 m terrain tile: flat ground at 0, with a dip 2 m deep around (20, 0).
     public static Heightmap LoadTile(Vector3 at)
     {
-        GameObject go = new GameObject("Heightmap") { layer = LayerMask.NameToLayer("terrain") };
-        go.transform.position = at;
-        Heightmap tile = go.AddComponent<Heightmap>();
+        Heightmap tile = Place("Heightmap", "terrain", at).AddComponent<Heightmap>();
         tile.m_heights = new float[17, 17];
         for (int i = 0; i <= 16; i++)
             for (int j = 0; j <= 16; j++)
@@ -71,8 +69,7 @@ public static class Host
     // A piece as the game makes it: Piece and ZNetView on the root, its mesh on a child.
     public static Piece Build(string name, string layer, Vector3 center, Vector3 size)
     {
-        GameObject go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
-        go.transform.position = center;
+        GameObject go = Place(name, layer, center);
         Piece piece = go.AddComponent<Piece>();
         go.AddComponent<ZNetView>();
         Thing<MeshRenderer>(name + " mesh", layer, center, size).transform.parent = go.transform;
@@ -81,11 +78,16 @@ public static class Host
 
     public static T Thing<T>(string name, string layer, Vector3 center, Vector3 size) where T : Renderer, new()
     {
-        GameObject go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
-        go.transform.position = center;
-        T r = go.AddComponent<T>();
+        T r = Place(name, layer, center).AddComponent<T>();
         r.bounds = new Bounds(center, size);
         return r;
+    }
+
+    private static GameObject Place(string name, string layer, Vector3 at)
+    {
+        GameObject go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
+        go.transform.position = at;
+        return go;
     }
 
     // Frames in real time, about 60 a second; the lines typed on standard input go to the console between them.
