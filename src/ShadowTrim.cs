@@ -106,11 +106,11 @@ namespace ShadowTrim
                     bool trim = phase % 2 == 1;
                     ApplyBench(trim, tweaked);
                     var side = trim ? on : off;
-                    float until = Time.unscaledTime;
-                    while (Time.unscaledTime - until < BenchPhase)
+                    float start = Time.unscaledTime;
+                    while (Time.unscaledTime - start < BenchPhase)
                     {
                         yield return null;
-                        if (Time.unscaledTime - until >= BenchSettle)
+                        if (Time.unscaledTime - start >= BenchSettle)
                         {
                             side.Frames++; side.Seconds += Time.unscaledDeltaTime;
                             if (casters.Valid) { side.Casters += casters.LastValue; side.CasterFrames++; }
@@ -250,9 +250,9 @@ namespace ShadowTrim
                 s.Append('\n');
             }
 
-            int fp, fr;
-            FlatCounts(out fp, out fr);
-            s.Append("Flat on the ground: ").Append(_flatOn ? fp + " pieces (" + fr + " renderers) cast no shadow" : "off");
+            int pieces, renderers;
+            FlatCounts(out pieces, out renderers);
+            s.Append("Flat on the ground: ").Append(_flatOn ? pieces + " pieces (" + renderers + " renderers) cast no shadow" : "off");
             if (_flatOn && _queue.Count - _queueCursor + _later.Count > 0)
                 s.Append(", ").Append(_queue.Count - _queueCursor + _later.Count).Append(" still to look at");
             return s.ToString();
@@ -596,15 +596,15 @@ namespace ShadowTrim
             if (current != null && !Matches(current)) _cfgPreset.Value = PresetCustom;
 
             _cfgPreset.SettingChanged += delegate { ApplyPreset(); };
-            EventHandler any = delegate
+            EventHandler distanceChanged = delegate
             {
                 if (_applyingPreset) return;
                 PresetValues p = PresetFor(_cfgPreset.Value);
                 if (p != null && !Matches(p)) _cfgPreset.Value = PresetCustom;
             };
-            _cfgBuildings.SettingChanged += any; _cfgDecor.SettingChanged += any;
-            _cfgSmall.SettingChanged += any;     _cfgItems.SettingChanged += any;
-            _cfgOther.SettingChanged += any;
+            _cfgBuildings.SettingChanged += distanceChanged; _cfgDecor.SettingChanged += distanceChanged;
+            _cfgSmall.SettingChanged += distanceChanged;     _cfgItems.SettingChanged += distanceChanged;
+            _cfgOther.SettingChanged += distanceChanged;
         }
 
         private static PresetValues PresetFor(string name)
