@@ -268,23 +268,23 @@ namespace ShadowTrim
 
             // The game's shadows are cut off at QualitySettings.shadowDistance (Graphics settings).
             // This gives each kind of object its own, nearer cut-off. 0 or less = the game's own.
-            _cfgBuildings = Config.Bind(SecDistance, "Buildings", 60f,
+            _cfgBuildings = Config.Bind(SecDistance, "Buildings", s_normal.Buildings,
                 "Building pieces (layer 'piece'): walls, floors, roofs, beams, stations. Metres from the camera; " +
                 "0 = the game's own shadow distance (Graphics settings). The object is still drawn and still " +
                 "darkened by other shadows - only its own shadow ends there.");
-            _cfgDecor = Config.Bind(SecDistance, "Decor", 40f,
+            _cfgDecor = Config.Bind(SecDistance, "Decor", s_normal.Decor,
                 "Pieces you can walk through (layer 'piece_nonsolid'): banners, rugs, item stands, small decor. Metres " +
                 "from the camera; 0 = the game's own shadow distance (Graphics settings). The object is still drawn and still " +
                 "darkened by other shadows - only its own shadow ends there.");
-            _cfgSmall = Config.Bind(SecDistance, "SmallObjects", 30f,
+            _cfgSmall = Config.Bind(SecDistance, "SmallObjects", s_normal.Small,
                 "Small world objects (layer 'Default_small'): bushes, pickables, small stones and branches. Metres from " +
                 "the camera; 0 = the game's own shadow distance (Graphics settings). The object is still drawn and still " +
                 "darkened by other shadows - only its own shadow ends there.");
-            _cfgItems = Config.Bind(SecDistance, "Items", 25f,
+            _cfgItems = Config.Bind(SecDistance, "Items", s_normal.Items,
                 "Dropped items and floating logs (layer 'item'). Metres from the camera; 0 = the game's own shadow " +
                 "distance (Graphics settings). The object is still drawn and still darkened by other shadows - only its " +
                 "own shadow ends there.");
-            _cfgOther = Config.Bind(SecDistance, "OtherLayers", "", "Any other layer, as layer=metres separated by commas, " +
+            _cfgOther = Config.Bind(SecDistance, "OtherLayers", s_normal.Other, "Any other layer, as layer=metres separated by commas, " +
                 "e.g. static_solid=80,character=50. 'shadowtrim status' lists the layers that cast shadows around you and how many objects each has.");
 
             // A small piece lying flat on the ground casts its shadow into the ground right under it,
