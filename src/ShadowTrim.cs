@@ -373,7 +373,7 @@ namespace ShadowTrim
         internal void Log(string s)  { Logger.LogInfo(s); }
         internal void Warn(string s) { Logger.LogWarning(s); }
 
-        // --------------------------------------------------- flat pieces spot
+        // ----------------------------------------------------------- flat pieces
 
         private bool FlatWanted { get { return Active && _cfgFlat.Value; } }
 
@@ -639,7 +639,7 @@ namespace ShadowTrim
             _layersDirty = true;
         }
 
-        // ----------------------------------------------------------- flat pieces
+        // --------------------------------------------- flat pieces: Harmony patches
 
         [HarmonyPatch(typeof(Piece), "Awake")]
         private static class Piece_Awake_Patch
